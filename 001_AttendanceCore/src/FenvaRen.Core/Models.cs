@@ -1,0 +1,12 @@
+namespace FenvaRen;
+
+public enum ScanKind
+{
+    Arrival,
+    Departure,
+    Return,
+    Repeat,
+    Unknown,
+    Stopped,
+    Presence
+}
