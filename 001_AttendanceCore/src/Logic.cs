@@ -102,7 +102,7 @@ public sealed class Scanner
         var setup = store.CurrentSetup(); var card = setup.Cards.LastOrDefault(c => c.Digest == digest);
         var person = Latest(setup, card?.StaffId);
         if (card is null || !card.Active || person is null || !person.Active)
-        { Save(digest, null, card is null ? ScanKind.Unknown : ScanKind.Refused); return Say(card is null ? "بطاقة غير معروفة" : "البطاقة موقوفة", "", "refused"); }
+        { Save(digest, null, card is null ? ScanKind.Unknown : ScanKind.Stopped); return Say(card is null ? "بطاقة غير معروفة" : "البطاقة موقوفة", "", "refused"); }
         if (setup.Limits.RequirePin && !pinConfirmed)
         { pendingPin = digest; pinAsked = when; return new() { Title = "أدخل رمزك الشخصي", Tone = "pin", Seconds = 10 }; }
         if (presentCheck == person.Id && when <= presenceUntil) { presentCheck = null; Save(digest, person.Id, ScanKind.Presence); return Say("تم تأكيد الوجود", person.Name, "accepted"); }

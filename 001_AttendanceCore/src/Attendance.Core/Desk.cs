@@ -90,7 +90,7 @@ namespace FenvaRen
             if(setup.Limits.DetectPairs)
             {
                 var names=setup.Staff.GroupBy(s=>s.Id).ToDictionary(g=>g.Key,g=>g.Last().Name);
-                var scans=Scans(entries).Where(s=>s.Kind==ScanKind.Normal&&s.StaffId!=null).ToList();
+                var scans=Scans(entries).Where(s=>s.Kind is ScanKind.Arrival or ScanKind.Departure or ScanKind.Return&&s.StaffId!=null).ToList();
                 var pairs=new List<(string Key,DateTime Day,DateTimeOffset Time,string Text)>();
                 for(var i=1;i<scans.Count;i++)
                 {
