@@ -11,6 +11,8 @@ public static class Attendance
 {
     public static readonly CultureInfo Arabic = new("ar-EG");
     public static readonly string[] Days = { "السبت", "الأحد", "الاثنين", "الثلاثاء", "الأربعاء", "الخميس", "الجمعة" };
+    /// <summary>The month table's columns after the person's name.</summary>
+    public static readonly string[] Totals = { "أيام الحضور", "الغياب", "المطلوب", "مجموع الساعات", "الفرق", "تأخير" };
     public static readonly string[] Months = { "يناير", "فبراير", "مارس", "أبريل", "مايو", "يونيو", "يوليو", "أغسطس", "سبتمبر", "أكتوبر", "نوفمبر", "ديسمبر" };
     private static readonly TimeZoneInfo Cairo = TimeZoneInfo.FindSystemTimeZoneById("Egypt Standard Time");
 

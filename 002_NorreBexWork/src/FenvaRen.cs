@@ -1,4 +1,3 @@
-using FenvaRen.Core;
 using Microsoft.Win32;
 using System;
 using System.Collections.Generic;
@@ -39,9 +38,9 @@ namespace FenvaRen.App
                 word(DayNames(rule.Days), true);
                 word("يعملون", false);
                 word(Ui.Hours(rule.Minutes), true);
-                Button del = Twice("rule" + rule.Id, "حذف", "تأكيد الحذف", delegate { Remove(delegate { store.Append(Storage.Rules, Kill(rule.Id)); }, "حُذفت القاعدة."); }, "Danger");
+                Button del = Twice("rule" + rule.Id, "حذف", "تأكيد الحذف", delegate { ChangeRules(delegate(List<Rule> rules) { Rule r = rules.First(x => x.Id == rule.Id); EndRule(r); r.Hidden = true; }, "حُذفت القاعدة."); }, "Danger");
                 del.Margin = new Thickness(10, 0, 0, 0);
-                panel.Children.Add(Ui.Card(Ui.Ends(text, new StackPanel { Orientation = Orientation.Horizontal, Children = { Ui.Switch(on, delegate(bool v) { if (v != on) Act(delegate { store.Append(Storage.Rules, new Rule { Id = rule.Id, Days = rule.Days, Minutes = rule.Minutes, From = rule.From, StaffId = rule.StaffId, GroupMinutes = rule.GroupMinutes, Off = !v, At = Clock.Record }); }, null); }, "تشغيل القاعدة"), del } }), 14, "#11171A", "#2C393B"));
+                panel.Children.Add(Ui.Card(Ui.Ends(text, new StackPanel { Orientation = Orientation.Horizontal, Children = { Ui.Switch(on, delegate(bool v) { if (v != on) ChangeRules(delegate(List<Rule> rules) { Rule r = rules.First(x => x.Id == rule.Id); if (v) { r.Enabled = true; r.RetireOn = null; } else EndRule(r); }, null); }, "تشغيل القاعدة"), del } }), 14, "#11171A", "#2C393B"));
             }
 
             WrapPanel dayHours = Ui.Row();
@@ -60,12 +59,12 @@ namespace FenvaRen.App
             Rule draft = new Rule { Days = ruleDays, Minutes = ruleMinutes, From = Today };
             Aim(draft, ruleWho);
             Rule clash = setup.Rules.FirstOrDefault(r => !r.Hidden && r.Through == null && (r.Days & draft.Days) != 0
-                && (r.GroupMinutes >= 0 ? r.GroupMinutes == draft.GroupMinutes : draft.GroupMinutes < 0 ? r.StaffId == draft.StaffId : r.StaffId < 0));
+                && r.StaffId == draft.StaffId && r.GroupMinutes == draft.GroupMinutes);
             string preview = ruleDays == 0 ? "اختر يومًا واحدًا على الأقل." : WhoName(setup, draft.StaffId, draft.GroupMinutes) + " في " + DayNames(ruleDays) + " يعملون " + Ui.Hours(ruleMinutes) + ".";
             Button save = Ui.Button("حفظ القاعدة", delegate
             {
                 if (ruleDays == 0) { Say("اختر يومًا واحدًا على الأقل.", "bad"); Render(); return; }
-                Save(delegate { store.Append(Storage.Rules, new Rule { Id = store.NewId("rule"), Days = ruleDays, Minutes = ruleMinutes, From = Today, StaffId = draft.StaffId, GroupMinutes = draft.GroupMinutes, At = Clock.Record }); }, "أُضيفت القاعدة.");
+                ChangeRules(delegate(List<Rule> rules) { rules.Add(new Rule { Days = ruleDays, Minutes = ruleMinutes, From = Today, StaffId = draft.StaffId, GroupMinutes = draft.GroupMinutes }); }, "أُضيفت القاعدة.");
             }, "Primary"); save.IsEnabled = ruleDays != 0;
             panel.Children.Add(Ui.Card(Ui.Stack(Ui.Below(Ui.Text("إضافة قاعدة", 18, "#ECF2F3", true), 12), Group("1. من؟", WhoChips(ruleWho, delegate(string v) { ruleWho = v; })),
                 Group("2. متى؟", dayPick), Group("3. كم ساعة؟", dayHours), clash == null ? null : Ui.Note("تتعارض مع قاعدة " + DayNames(clash.Days & draft.Days) + " " + Ui.Hours(clash.Minutes) + ". الأحدث هي التي تسري.", "warn"), Ui.Row(save, Ui.At(Ui.Text(preview, 15, "#ECF2F3"), 4, 0, 0, 8))), 18, "#11171A", "#1AA697"));
@@ -75,7 +74,7 @@ namespace FenvaRen.App
             {
                 string when = rule.Through.Value.Date == rule.From.Date ? Attendance.Date(rule.From) : Attendance.Date(rule.From) + " إلى " + Attendance.Date(rule.Through.Value);
                 string did = rule.Leave ? "إجازة" : rule.Minutes == 0 ? "راحة" : Ui.Hours(rule.Minutes);
-                Button del = Twice("rule" + rule.Id, "حذف", "تأكيد الحذف", delegate { Remove(delegate { store.Append(Storage.Rules, Kill(rule.Id)); }, "حُذف الاستثناء."); }, "Danger");
+                Button del = Twice("rule" + rule.Id, "حذف", "تأكيد الحذف", delegate { ChangeRules(delegate(List<Rule> rules) { Rule r = rules.First(x => x.Id == rule.Id); EndRule(r); r.Hidden = true; }, "حُذف الاستثناء."); }, "Danger");
                 del.Margin = new Thickness(0);
                 panel.Children.Add(Ui.Card(Ui.Ends(Ui.Text(WhoName(setup, rule.StaffId, rule.GroupMinutes) + " · " + when + " · " + did, 15, Live(rule) ? "#ECF2F3" : "#93A1A4"), del), 14, "#11171A", "#2C393B"));
             }
@@ -93,12 +92,18 @@ namespace FenvaRen.App
                 Ui.Row(Ui.Button("حفظ الاستثناء", delegate
                 {
                     if (exceptionTo < exceptionFrom) { Say("تاريخ النهاية قبل البداية.", "bad"); Render(); return; }
-                    Rule added = new Rule { Id = store.NewId("rule"), Days = 0, From = exceptionFrom, Through = exceptionTo, Leave = exceptionKind == "leave", Minutes = exceptionKind == "hours" ? exceptionMinutes : 0, At = Clock.Record };
+                    Rule added = new Rule { From = exceptionFrom, Through = exceptionTo, Leave = exceptionKind == "leave", Minutes = exceptionKind == "hours" ? exceptionMinutes : 0 };
                     Aim(added, exceptionWho);
-                    Save(delegate { store.Append(Storage.Rules, added); }, "أُضيف الاستثناء.");
+                    ChangeRules(delegate(List<Rule> rules) { rules.Add(added); }, "أُضيف الاستثناء.");
                 }, "Primary"))), 18, "#11171A", "#1AA697"));
             panel.Children.Add(Ui.Text("الأولوية: ساعات الوردية إذا حُددت، ثم الاستثناء، ثم يوم الإجازة الأسبوعي، ثم قاعدة الشخص، ثم قاعدة المجموعة، ثم قاعدة الجميع، ثم ساعاته العادية. القواعد تسري من اليوم ولا تغيّر شهرًا مقفلًا.", 14, "#93A1A4"));
             return panel;
+        }
+
+        // Rules are saved the way the staff tab saves people: the setup is changed, then saved.
+        private void ChangeRules(Action<List<Rule>> work, string done)
+        {
+            Act(delegate { Setup setup = desk.Setup; work(setup.Rules); desk.Save(setup); }, done, false);
         }
 
         // CIRCUMSTANCES: how strictly the station watches, and when it should ask a question instead of guessing.
@@ -132,8 +137,19 @@ namespace FenvaRen.App
             flag("فحص وجود عشوائي", "يظهر اسم على الشاشة ويُطلب المسح خلال 10 دقائق.", limits.PresenceCheck, delegate(Limits l, bool v) { l.PresenceCheck = v; });
             flag("كشف البطاقات المتتالية", "ينبّه إذا مُسحت البطاقتان نفسهما معًا أكثر من " + limits.PairDays + " أيام في الأسبوع.", limits.DetectPairs, delegate(Limits l, bool v) { l.DetectPairs = v; });
             line("حماية ساعة الجهاز", "تغيير ساعة الجهاز أثناء العمل يُسجَّل ولا يغيّر وقت أي مسح.", Ui.Pill("تعمل دائمًا", "ok"));
-            panel.Children.Add(Ui.Row(Twice("limits", "إعادة القيم الأصلية", "تأكيد إعادة القيم الأصلية", delegate { Act(delegate { store.Append(Storage.Limits, new Limits(5, 3, 5, 20, 5, 10, false, 10, 30, 60, true, 2, true)); }, "عادت القيم إلى الأصل.", false); }, "Btn")));
+            panel.Children.Add(Ui.Row(Twice("limits", "إعادة القيم الأصلية", "تأكيد إعادة القيم الأصلية", delegate { Act(delegate { Setup setup = desk.Setup; setup.Limits = new Limits(); desk.Save(setup); }, "عادت القيم إلى الأصل.", false); }, "Btn")));
             return panel;
+        }
+
+        // A limits line like `line` above, with a stepper at its end.
+        private static System.Windows.UIElement Stepping(string label, string help, string value, string note, Action less, Action more, double width)
+        {
+            return Ui.Card(Ui.Ends(Ui.Stack(Ui.Text(label, 15, "#ECF2F3", true), Ui.Text(help, 14, "#93A1A4"), note.Length == 0 ? null : Ui.Text(note, 14, "#EDD58F")), Ui.Stepper(value, less, more, width)), 16, "#11171A", "#2C393B");
+        }
+
+        private void Put(Action<Limits> change)
+        {
+            Act(delegate { Setup setup = desk.Setup; change(setup.Limits); desk.Save(setup); }, "حُفظ.", false);
         }
 
         private static bool StartsWithWindows
@@ -151,7 +167,7 @@ namespace FenvaRen.App
                 Ui.Below(Ui.Text("قارئ البطاقات", 18, "#ECF2F3", true), 8),
                 Ui.Below(Ui.Row(Ui.Pill(connected ? "متصل" : reader == null || String.IsNullOrEmpty(reader.Path) ? "غير محدد" : "غير متصل", connected ? "ok" : "bad")), 10),
                 Ui.Below(Ui.Text(connected ? RawReader.Label(reader.Path) : String.IsNullOrEmpty(reader == null ? null : reader.Path) ? "وصّل القارئ ثم مرّر أي بطاقة مرة واحدة، وسيُختار تلقائيًا." : RawReader.Label(reader == null ? null : reader.Path), 15, "#C5D0D2"), 10),
-                reader == null ? null : Ui.Row(Ui.Button("اختيار قارئ آخر", delegate { reader = null; if (RegisterReader(false)) Say(null, null, false); else Say("هذا القارئ غير متوفر الآن.", "bad"); Render(); }, "Btn"))), 16, "#11171A", "#2C393B"));
+                reader == null ? null : Ui.Row(Ui.Button("اختيار قارئ آخر", delegate { if (RegisterReader(false)) Say(null, null, false); else Say("هذا القارئ غير متوفر الآن.", "bad"); Render(); }, "Btn"))), 16, "#11171A", "#2C393B"));
             string version = Assembly.GetEntryAssembly().GetName().Version.ToString(3);
             panel.Children.Add(Ui.Card(Ui.Stack(
                 Ui.Below(Ui.Text("البرنامج", 18, "#ECF2F3", true), 8),
@@ -159,7 +175,7 @@ namespace FenvaRen.App
                 Ui.Below(new StackPanel { Orientation = Orientation.Horizontal, Children = { Ui.Switch(StartsWithWindows, delegate(bool v) { if (v != StartsWithWindows) { try { StartsWithWindows = v; Say(null, null, false); } catch (Exception error) { Say("تعذر تغيير التشغيل التلقائي: " + error.Message, "bad"); } Render(); } }, "التشغيل مع Windows"), Ui.At(Ui.Text("يفتح مع تشغيل Windows", 15, "#ECF2F3", false), 12, 0, 0, 0) } }, 12),
                 updates == null ? null : updates.Waiting != null ? Ui.Row(Ui.Button("تثبيت الإصدار " + updates.Waiting + " وإعادة التشغيل", delegate { updates.Install(); }, "Primary")) : Ui.Text("التحديثات تُنزَّل تلقائيًا.", 14, "#93A1A4", false),
                 Ui.Below(Ui.Text("وقت الحضور " + Attendance.Time(Now) + " · ساعة الجهاز " + Attendance.Time(clock.PcTime), 14, (Now - clock.PcTime).Duration() > TimeSpan.FromMinutes(1) ? "#EDD58F" : "#93A1A4"), 8),
-                (Now - clock.PcTime).Duration() > TimeSpan.FromMinutes(1) ? Ui.Row(Twice("clock", "اعتماد ساعة الجهاز", "ساعة الجهاز صحيحة", delegate { Act(delegate { store.Append(Storage.Clock, Clock.Unit(Clock.Offset(clock.PcTime, clock.Baseline) + clock.PcTime, "manual", "ساعة الجهاز صحيحة")); }, "اعتمدت ساعة الجهاز."); }, "Btn")) : null), 16, "#11171A", "#2C393B"));
+                (Now - clock.PcTime).Duration() > TimeSpan.FromMinutes(1) ? Ui.Row(Twice("clock", "اعتماد ساعة الجهاز", "ساعة الجهاز صحيحة", delegate { Act(delegate { clock.UsePcClock(); }, "اعتمدت ساعة الجهاز."); }, "Btn")) : null), 16, "#11171A", "#2C393B"));
             string folder = store.Get("backup-folder"), last = store.Get("backup-last");
             panel.Children.Add(Ui.Card(Ui.Stack(Ui.Below(Ui.Text("النسخ الاحتياطية", 18, "#ECF2F3", true), 8), Ui.Below(Ui.Row(String.IsNullOrEmpty(last) ? Ui.Pill("لا توجد نسخة خارجية", "warn") : Ui.Pill("آخر نسخة " + last, "ok")), 10),
                 Ui.Below(Ui.Text("كل البيانات على هذا الجهاز فقط، وتُحفظ نسخة يومية داخله. اختر مجلدًا خارجه (فلاشة أو مجلد Google Drive) لتُحفظ فيه نسخة عند كل دخول للمدير. النسخة مقفلة بكلمة مرور المدير وتعمل على جهاز جديد.", 15, "#C5D0D2"), 10),
@@ -240,6 +256,7 @@ namespace FenvaRen.App
         }
 
         private static int Total(IEnumerable<DayRow> rows) { return rows.Where(x => x.Included).Sum(x => x.Total); }
+        private static bool Counted(DayRow row) { return row.Included; }
         private static int Required(IEnumerable<DayRow> rows) { return rows.Where(x => x.Included).Sum(x => x.Required); }
         private static string Tone(DayRow row)
         {

@@ -4,7 +4,6 @@ using System.Runtime.InteropServices;
 using System.Threading;
 using System.Windows;
 using System.Windows.Interop;
-using Attendance.Core;
 using Velopack;
 using Application = System.Windows.Application;
 

@@ -14,7 +14,6 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Interop;
 using System.Windows.Threading;
-using Attendance.Core;
 using Velopack;
 using Velopack.Sources;
 using Application = System.Windows.Application;

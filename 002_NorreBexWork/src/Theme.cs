@@ -4,7 +4,6 @@ using System.Windows.Automation.Peers;
 using System.Windows.Controls;
 using System.Windows.Interop;
 using System.Windows.Media;
-using Attendance.Core;
 using ClosedXML.Excel;
 using Velopack;
 using Button = System.Windows.Controls.Button;

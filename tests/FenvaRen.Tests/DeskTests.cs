@@ -251,6 +251,27 @@ public class DeskTests
         Assert.Equal(("لم يسجل الانصراف · بلا احتساب", false, 0), (row.Status, row.Review, row.Total));
     }
 
+    [Fact]
+    public void AReviewEditTakesARowOffTheReviewListButNotAMissingDeparture()
+    {
+        var (station, person) = Day(("12:00", false), ("20:00", true));
+        station.Swipe(At(Monday.AddDays(1), "12:00"), "10001");
+        station.Desk.Change(Draft(person, Monday, "review", "seen"), Draft(person, Monday.AddDays(1), "review", "seen"));
+        Assert.Equal(("غادر مبكرًا", false), (station.Row(Monday, person).Status, station.Row(Monday, person).Review));
+        Assert.True(station.Row(Monday.AddDays(1), person).Review);
+    }
+
+    [Fact]
+    public void StartedByIsFalseOnlyForSomeoneRemovedBeforeTheDay()
+    {
+        var station = new Station();
+        var person = station.Hire("Hala", "10001");
+        station.Set(s => s.Staff.Add(new Staff { Id = person.Id, Name = "Hala", Effective = Monday.AddDays(7), Active = false }));
+        Assert.True(station.Desk.StartedBy(person, Monday.AddDays(-1)));
+        Assert.True(station.Desk.StartedBy(person, Monday.AddDays(6)));
+        Assert.False(station.Desk.StartedBy(person, Monday.AddDays(7)));
+    }
+
     // Closing a month
     [Fact]
     public void ClosingAMonth()

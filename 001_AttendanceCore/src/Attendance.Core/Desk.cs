@@ -28,6 +28,8 @@ namespace FenvaRen
             var day=date??Attendance.Local(DateTimeOffset.UtcNow).Date;
             return Setup.Staff.Where(p=>p.Effective.Date<=day.Date).GroupBy(p=>p.Id).Select(g=>g.OrderBy(p=>p.Effective).Last()).ToList();
         }
+        /// <summary>False only for someone removed before the day: inactive in the version in effect then.</summary>
+        public bool StartedBy(Staff person,DateTime day) { return People(day).FirstOrDefault(p=>p.Id==person.Id)?.Active!=false; }
         public List<DayRow> Rows(DateTime from,DateTime to,DateTimeOffset now,bool snapshots=true)
         {
             var entries=storage.VerifiedEntries();var changes=ReadEdits(entries).ToLookup(e=>(e.StaffId,e.Day.Date));var all=Scans(entries);var setup=Setup;var seals=Seals(entries);var rows=new List<DayRow>();

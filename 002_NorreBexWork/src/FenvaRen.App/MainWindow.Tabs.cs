@@ -6,7 +6,6 @@ using System.Windows.Automation;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
-using Attendance;
 using static System.Math;
 
 namespace FenvaRen.App;
@@ -60,7 +59,7 @@ sealed partial class MainWindow
     }
 
     static string StartName(int? start) => start is null ? "بداية مرنة"
-        : Presets.FirstOrDefault(p => p.Minute == start.Value).Name ?? "من " + Ui.Clock(start.Value);
+        : Presets.FirstOrDefault(p => p.Minutes == start.Value).Name ?? "من " + Ui.Clock(start.Value);
 
     FrameworkElement StaffEditor(Setup setup, Staff person)
     {

@@ -10,7 +10,6 @@ using System.Windows.Input;
 using System.Windows.Media;
 using ClosedXML.Excel;
 using Microsoft.Win32;
-using FenvaRen.Core;
 using Velopack;
 using Velopack.Sources;
 
@@ -229,7 +228,7 @@ sealed partial class MainWindow : Window
 
     UIElement AskReason(DayRow row)
     {
-        var reasons = Ui.Row(Ui.At(Ui.Text($"ما سبب تعديل {row.Name} يوم {Ui.Day(row.Day)}؟", 15, "#EDD58F"), b: 8, r: 12));
+        var reasons = Ui.Row(Ui.At(Ui.Text($"ما سبب تعديل {row.Name} يوم {Ui.Day(row.Day)}؟", 15, "#EDD58F"), bottom: 8, right: 12));
         foreach (var x in Ui.Reasons) reasons.Children.Add(Ui.Chip(x, false, () => GiveReason(row, x)));
         return new Border { Background = Ui.Brush("#382D10"), CornerRadius = new(12),
             Padding = new(14, 10, 14, 2), Margin = new(0, 0, 0, 10), Child = reasons };
@@ -316,11 +315,11 @@ sealed partial class MainWindow : Window
 
     UIElement Details(DayRow row)
     {
-        var col = Ui.Row(Ui.At(Ui.Text(row.Name + "، " + Ui.Day(row.Day), 16, "#ECF2F3", true), b: 8, r: 14),
-            Ui.At(Ui.Text(ShiftText(row), 15, "#93A1A4"), b: 8, r: 14));
-        foreach (var p in Pills(row)) col.Children.Add(Ui.At(p, b: 8, r: 8));
+        var col = Ui.Row(Ui.At(Ui.Text(row.Name + "، " + Ui.Day(row.Day), 16, "#ECF2F3", true), bottom: 8, right: 14),
+            Ui.At(Ui.Text(ShiftText(row), 15, "#93A1A4"), bottom: 8, right: 14));
+        foreach (var p in Pills(row)) col.Children.Add(Ui.At(p, bottom: 8, right: 8));
         var changed = EditText(row);
-        if (changed.Length > 0) col.Children.Add(Ui.At(Ui.Text(changed, 14, "#EDD58F"), b: 8, r: 14));
+        if (changed.Length > 0) col.Children.Add(Ui.At(Ui.Text(changed, 14, "#EDD58F"), bottom: 8, right: 14));
         foreach (var b in Actions(row, false)) col.Children.Add(b);
         return Ui.Card(col, 14, "#11171A", "#2C393B");
     }

@@ -10,7 +10,6 @@ using System.Windows.Media;
 using System.Windows.Shapes;
 using System.Windows.Threading;
 using Microsoft.Win32;
-using Attendance;
 
 using W = System.Windows.Window;
 
@@ -197,6 +196,77 @@ internal sealed partial class MainWindow : W
         return page;
     }
 
+    private void Move(int days) { planDay = planDay.AddDays(days); Render(); }
+    private void Jump(DateTime week) { planDay = week; Render(); }
+    private void Pick(DateTime day) { planDay = day; Render(); }
+    private void ShowNow() => Render();
+    private void RefreshReport() => Refresh();
+
+    // A day's changed boards wait in planDrafts until they are approved.
+    private void Persist(DateTime day, List<Plan> plans)
+    {
+        if (Same(plans, SavedPlans(desk.Setup, day))) planDrafts.Remove(day); else planDrafts[day] = plans;
+        Render();
+    }
+
+    private void AddPlan(DateTime day, List<Plan> plans)
+    {
+        plans.Add(new Plan());
+        planDrafts[day] = plans;
+    }
+
+    private void TakeBack(string id, DateTime day, List<Plan> plans)
+    {
+        foreach (var plan in plans) plan.People.Remove(id);
+        Persist(day, plans);
+    }
+
+    // A name dropped on the panel of who is left.
+    private void RestoreFrom(string? id, DateTime day, List<Plan> plans)
+    {
+        if (id is not null) TakeBack(id, day, plans);
+    }
+
+    // A name dropped on a board moves there from any other board of the day.
+    private void Move(int index, DateTime day, List<Plan> plans)
+    {
+        if (staffPicked is null || plans[index].People.Contains(staffPicked)) return;
+        foreach (var plan in plans) plan.People.Remove(staffPicked);
+        plans[index].People.Add(staffPicked);
+        Persist(day, plans);
+    }
+
+    private void Fill(DateTime day, List<Plan> plans, List<Staff> people)
+    {
+        var draft = new List<Plan>();
+        FillUsual(desk.Setup, people, draft);
+        Persist(day, draft);
+    }
+
+    private void CopyFromLastWeek(DateTime day, List<Plan> plans, List<Staff> people) =>
+        Persist(day, Keep(Copy(Plans(desk.Setup, day.AddDays(-7))), people));
+
+    // The day's boards go to each day of its week that has none.
+    private void StampWeek(Setup setup, DateTime day)
+    {
+        var plans = Plans(setup, day);
+        var first = Attendance.Week(day);
+        for (var i = 0; i < 7 && plans.Count > 0; i++)
+            if (Plans(setup, first.AddDays(i)).Count == 0) planDrafts[first.AddDays(i)] = Copy(plans);
+    }
+
+    private void Approve(DateTime day, List<Plan> plans) => Act(() =>
+    {
+        var setup = desk.Setup;
+        foreach (var (date, draft) in planDrafts)
+        {
+            setup.Boards.RemoveAll(b => b.Day.Date == date.Date);
+            setup.Boards.Add(new Board { Day = date, Plans = draft });
+        }
+        desk.Save(setup);
+        planDrafts.Clear();
+    }, "حُفظت الورديات.", false);
+
     // Minutes the rules give a person on one board; none on a day off.
     private int Hours(Setup setup, Staff person, Plan plan)
     {
@@ -281,6 +351,7 @@ internal sealed partial class MainWindow : W
         {
             if (down is null || e.LeftButton != MouseButtonState.Pressed || (e.GetPosition(this) - down.Value).Length < 10) return;
             down = null;
+            staffPicked = person.Id;
             DragDrop.DoDragDrop(token, person.Id, DragDropEffects.Move);
         };
         return token;

@@ -13,7 +13,7 @@ namespace FenvaRen.App
             ("month", "ملخص الشهر"), ("settings", "الإعدادات"),
         };
 
-        private static readonly (string name, int start)[] Presets =
+        private static readonly (string Name, int Minutes)[] Presets =
         {
             ("صباحي", 720), ("مسائي", 840), ("عصري", 900), ("ليلي", 1080),
         };

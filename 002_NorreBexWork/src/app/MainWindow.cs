@@ -153,7 +153,7 @@ internal sealed partial class MainWindow : Window
         line++;
         Line();
         var picker = Ui.Row(Ui.At(Ui.Text("ما سبب التعديل؟", 15, "#EDD58F"), 0, 0, 10, 8));
-        foreach (var reason in Ui.Reasons) picker.Children.Add(Ui.Chip(reason, false, () => { this.SaveReason(r, reason); this.Flash("حُفظ السبب."); }));
+        foreach (var reason in Ui.Reasons) picker.Children.Add(Ui.Chip(reason, false, () => { this.GiveReason(r, reason); }));
         Cell(picker, 0, 8);
       }
     }
@@ -261,10 +261,8 @@ internal sealed partial class MainWindow : Window
       page.Children.Add(Ui.Row(Ui.At(Ui.Text("سبب إعادة الفتح", 15, "#93A1A4"), 0, 0, 8, 8), reopening,
         Ui.Button("إعادة فتح الشهر", () =>
         {
-          if (reopening.Text.Trim().Length == 0) { this.Flash("أدخل سبب إعادة الفتح."); return; }
-          this.desk.Reopen(first, reopening.Text, this.Stamp);
-          this.Flash("أُعيد فتح الشهر.");
-          this.Render();
+          if (reopening.Text.Trim().Length == 0) { this.Say("أدخل سبب إعادة الفتح."); this.Render(); return; }
+          this.Act(() => this.desk.Seal(first, false, reopening.Text), "أُعيد فتح الشهر.");
         }, "Danger")));
       return page;
     }
@@ -274,9 +272,7 @@ internal sealed partial class MainWindow : Window
     var close = this.Twice("close", "إقفال الشهر", "تأكيد الإقفال", () =>
     {
       if (this.Today <= last || rows.Count == 0) return;
-      this.desk.Close(first, this.Stamp);
-      this.Flash("أُقفل الشهر.");
-      this.Render();
+      this.Act(() => this.desk.Seal(first, true), "أُقفل الشهر.");
     }, "Primary");
     close.IsEnabled = this.Today > last && open == 0 && rows.Count > 0;
     page.Children.Add(Ui.Row(close, Ui.At(Ui.Text(note, 15, "#93A1A4"), 4, 0, 0, 8)));
@@ -337,7 +333,7 @@ internal sealed partial class MainWindow : Window
         sheet.Cell(2, column + 1).Value = "انصراف";
         sheet.Cell(2, column + 2).Value = "الفرق";
         var head = sheet.Range(1, column, 2, column + 2).Style;
-        head.Fill.BackgroundColor = XLColor.FromHtml(tone.Fill);
+        head.Fill.BackgroundColor = XLColor.FromHtml(tone.Hex);
         head.Font.FontColor = XLColor.White;
         for (var day = 0; day < 7; day++)
         {

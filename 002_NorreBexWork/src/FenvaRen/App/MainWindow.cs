@@ -17,49 +17,11 @@ namespace FenvaRen.App
 {
     internal sealed partial class MainWindow : Window
     {
-        private DateTime dayPicked;
-        private DateTime monthShown;
-        private readonly Storage store;
-        private readonly StationClock clock;
-        private readonly AppUpdates updates;
-        private readonly Scanner scanner;
-        private readonly Desk desk;
-        private readonly bool demo;
-        private RawReader reader;
-        private string readerProblem;
-        private ToastWindow toast;
-        private DateTimeOffset until;
-        private DateTimeOffset nextPresence;
-
-        private Grid scanView;
-        private Grid loginView;
-
-        private int wrong;
-        private DateTime lockedUntil;
-        private bool signedIn;
-
-        private Grid adminView;
-
-        private string message;
-        private bool canUndo;
-        private bool pending;
-        private DateTime messageUntil;
-        private DateTime renderedMinute;
-        private int beat;
-        private volatile bool broken;
-        private DateTime planDay;
-        private string linking;
-        private DateTime linkingUntil;
-        private DateTime week;
-
         private readonly Grid root = new Grid();
         private readonly TextBlock time = Ui.Text("", 100, "#ECF2F3", true);
         private readonly TextBlock date = Ui.Text("", 22, "#93A1A4", false);
         private readonly StackPanel scanState = new StackPanel { Orientation = Orientation.Horizontal, VerticalAlignment = System.Windows.VerticalAlignment.Center };
         private readonly ResultPanel result = new ResultPanel(1) { Width = 720, MinHeight = 220 };
-
-        [DllImport("dwmapi.dll")]
-        static extern int DwmSetWindowAttribute(IntPtr window, int attribute, ref int value, int size);
 
         public MainWindow(Storage store, StationClock clock, AppUpdates updates, bool demo)
         {
@@ -140,10 +102,23 @@ namespace FenvaRen.App
             catch { }
             HwndSource.FromHwnd(handle).AddHook(OtherCopy);
             if (demo) return;
+            RegisterReader(true);
+            Gap();
+            if (until == default(DateTimeOffset)) ShowIdle();
+            States();
+        }
+
+        // Starts the card reader for this window in place of the one before it. With keep
+        // false it is asked to choose again: the next card swiped on any reader picks it.
+        private bool RegisterReader(bool keep)
+        {
             try
             {
                 string saved = store.Get("reader");
+                if (reader != null) reader.Dispose();
                 reader = new RawReader(this, saved);
+                readerProblem = null;
+                if (!keep) reader.ChooseAgain();
                 if (reader.Path != saved && !string.IsNullOrEmpty(reader.Path)) store.Put("reader", reader.Path);
                 reader.Scanned += Scanned;
                 reader.Chosen += delegate (string path, string text)
@@ -160,11 +135,9 @@ namespace FenvaRen.App
                 };
                 if (!reader.Present && !string.IsNullOrEmpty(saved))
                     Log("لم يظهر قارئ البطاقات المحدد عند التشغيل.");
+                return true;
             }
-            catch (Exception e) { readerProblem = e.Message; }
-            Gap();
-            if (until == default(DateTimeOffset)) ShowIdle();
-            States();
+            catch (Exception e) { readerProblem = e.Message; return false; }
         }
 
         private void Gap()
@@ -489,8 +462,6 @@ namespace FenvaRen.App
             adminView.Children.Add(pageScroll);
         }
 
-        private static readonly string[] TotalNames = { "المطلوب", "المحسوب", "زيادة مأذونة", "زيادة تنتظر", "زيادة ناقصة" };
-
         private void PrintWeek(List<DayRow> rows, List<Staff> people)
         {
             PrintDialog dialog = new PrintDialog();
@@ -528,12 +499,12 @@ namespace FenvaRen.App
                 Cell("حضور", 1, column, 1, false); Cell("انصراف", 1, column + 1, 1, false); Cell("الفرق", 1, column + 2, 1, false);
                 for (int d = 0; d < 7; d++)
                 {
-                    DayRow row = rows.FirstOrDefault(x => x.Key == people[p].Id && Attendance.Date(x.Date) == Attendance.Date(week.AddDays(d)));
+                    DayRow row = rows.FirstOrDefault(x => x.StaffId == people[p].Id && Attendance.Date(x.Day) == Attendance.Date(week.AddDays(d)));
                     Cell(ShortTime(row == null ? (DateTimeOffset?)null : row.Arrival), 2 + d, column, 1, false);
                     Cell(ShortTime(row == null ? (DateTimeOffset?)null : row.Departure), 2 + d, column + 1, 1, false);
                     Cell(row == null ? "" : Short(row) + (row.PendingExtra ? " *" : ""), 2 + d, column + 2, 1, true);
                 }
-                string[] totals = Summary(rows.Where(x => x.Key == people[p].Id).ToList());
+                string[] totals = Summary(rows.Where(x => x.StaffId == people[p].Id).ToList());
                 for (int t = 0; t < 5; t++) Cell(totals[t], 9 + t, column, 3, true);
             }
             var title = new TextBlock { Text = "الحضور والانصراف · " + Attendance.Date(week) + " إلى " + Attendance.Date(week.AddDays(6)) + " " + week.Year,

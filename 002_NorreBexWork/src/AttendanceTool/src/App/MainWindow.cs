@@ -6,7 +6,6 @@ using System.Windows.Controls;
 using System.Windows.Documents;
 using System.Windows.Input;
 using System.Windows.Media;
-using Attendance;
 
 namespace FenvaRen.App;
 
@@ -229,7 +228,7 @@ internal sealed partial class MainWindow : Window
         int alerts = items.Count(i => i.Row is null);
         var stack = Ui.Stack(Heading("تحتاج مراجعة", alerts > 1 ? Ui.Chip("تم الاطلاع على كل التنبيهات", false, () => Act(() =>
         {
-            foreach (var item in items.Where(i => i.Row is null)) store.UnacknowledgedIssue(item.IssueId!);
+            foreach (var item in items.Where(i => i.Row is null)) desk.Seen(item.IssueId!);
         }, "تمت مراجعة التنبيهات.")) : null));
         if (items.Count == 0)
         {
@@ -251,38 +250,47 @@ internal sealed partial class MainWindow : Window
             var buttons = new WrapPanel { MaxWidth = 560, VerticalAlignment = VerticalAlignment.Center };
             void Decide(string label, Action action, string style = "Btn") => buttons.Children.Add(Ui.Button(label, () => Act(action), style));
 
-            if (row is null) Decide("تم الاطلاع", () => store.UnacknowledgedIssue(item.IssueId!), "Primary");
+            if (row is null) Decide("تم الاطلاع", () => desk.Seen(item.IssueId!), "Primary");
             else if (item.Kind == "تعديل بلا سبب")
                 foreach (var reason in Ui.Reasons) Decide(reason, () =>
                 {
-                    store.SetReason(row.Day, row.StaffId, row.CardUid, reason, false);
+                    GiveReason(row, reason);
                     Say("حُفظ سبب واحد لليوم كله.");
                 }, "Btn");
             else if (row.PendingExtra)
             {
-                Decide("عدم الاحتساب", () => store.DecideExtra(row.Day, row.StaffId, row.CardUid, ""), "Primary");
+                Decide("عدم الاحتساب", () => Extra(row, false), "Primary");
                 Decide("احتساب " + Ui.Spell(row.Extra), () => Act(() =>
                 {
-                    store.DecideExtra(row.Day, row.StaffId, row.CardUid, Storage.Count, true);
+                    Extra(row, true);
                     Say($"احتُسب {Ui.Spell(row.Extra)}. يظهر في الحسابات.", "warn", true);
                 }), "Btn");
             }
             else if (row.Status == "لم يسجل الانصراف")
             {
-                Decide("احتساب حتى " + Attendance.Time(row.End), () => store.DecideMissing(row.Day, row.StaffId, row.CardUid, true), "Primary");
+                Decide("احتساب حتى " + Attendance.Time(row.End), () => CountUntilEnd(row), "Primary");
                 Decide("كتابة الوقت", () => { EditEntry(item, ""); Show("day"); }, "Btn");
-                Decide("بلا احتساب", () => store.DecideMissing(row.Day, row.StaffId, row.CardUid, false), "Btn");
+                Decide("بلا احتساب", () => CountAsZero(row), "Btn");
             }
             else if (item.Kind == "وقت غير صالح") Decide("تعديل", () => { EditEntry(item, ""); Show("day"); }, "Primary");
             else
             {
-                Decide("تم الاطلاع", () => store.DecideAttention(row.Day, row.StaffId, row.CardUid), "Primary");
+                Decide("تم الاطلاع", () => desk.Change(Draft(row, "review", "seen")), "Primary");
                 Decide("تعديل", () => { EditEntry(item, ""); Show("day"); });
             }
             stack.Children.Add(Ui.Card(Ui.Ends(text, buttons), 14, "#11171A", "#2C393B"));
         }
         if (items.Count > 150) stack.Children.Add(Ui.Text("يظهر أول 150. تظهر البقية بعد مراجعتها.", 14, "#EDD58F", false));
         return stack;
+    }
+
+    // Opens the day page on the item's day and person, where the time is typed.
+    void EditEntry(ReviewItem item, string field)
+    {
+        dayMode = "day";
+        dayPicked = item.Day;
+        week = Attendance.Week(item.Day);
+        dayStaff = item.Row?.StaffId;
     }
 
     static List<Plan> Copy(List<Plan> plans) => plans.Select(p =>

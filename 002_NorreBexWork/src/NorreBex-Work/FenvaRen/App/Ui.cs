@@ -35,7 +35,7 @@ static class Ui
     }
 
     /// <summary>Eight named colour pairs. Each pair is an arc colour and its darker face.</summary>
-    public static readonly (string name, string arc, string face)[] Hues =
+    public static readonly (string Name, string Hex, string Face)[] Hues =
     {
         ("تركواز", "#0F4A44", "#0D2826"), ("أزرق", "#1B3F6B", "#12233A"),
         ("بنفسجي", "#4A3272", "#241C3A"), ("ذهبي", "#5C4710", "#2C2410"),
@@ -44,11 +44,11 @@ static class Ui
     };
 
     /// <summary>The pair for an arc colour, or the first hue for a colour not among the eight.</summary>
-    public static (string name, string arc, string face) Hue(string color)
+    public static (string Name, string Hex, string Face) Hue(string color)
     {
         foreach (var hue in Hues)
         {
-            if (string.Equals(hue.arc, color, StringComparison.OrdinalIgnoreCase))
+            if (string.Equals(hue.Hex, color, StringComparison.OrdinalIgnoreCase))
             {
                 return hue;
             }
