@@ -50,7 +50,7 @@ internal static class Program
         }
 
         var clock = new StationClock(store, null, null);
-        using var updates = AppUpdates.Start("https://updates.example/");
+        using var updates = AppUpdates.Start(AppUpdates.Feed);
 
         var window = new MainWindow(store, clock, updates, false);
         app.DispatcherUnhandledException += (_, e) =>

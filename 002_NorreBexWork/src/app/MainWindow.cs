@@ -106,7 +106,7 @@ internal sealed partial class MainWindow : Window
 
     if (first.AddDays(7) <= this.Today) days.Children.Add(Ui.Chip("التالي", false, () => { this.week = Attendance.Week(this.dayPicked).AddDays(7); this.dayPicked = this.week; this.dayMode = "week"; this.Render(); }));
     days.Children.Add(Ui.Chip("كل الأسبوع", this.dayMode == "week", () => { this.week = Attendance.Week(this.dayPicked); this.dayPicked = this.week; this.dayMode = "week"; this.Render(); }));
-    days.Children.Add(Ui.Chip("فترة", this.dayMode == "range", () => { this.dayMode = "range"; this.Render(); }));
+    days.Children.Add(Ui.Chip("فترة", this.dayMode == "range", () => { (this.rangeFrom, this.rangeTo) = this.DaySpan(); this.dayMode = "range"; this.Render(); }));
     days.Children.Add(Ui.Chip("كل الأيام", this.dayMode == "all", () => { this.dayMode = "all"; this.Render(); }));
     page.Children.Add(days);
     if (this.dayMode == "range") page.Children.Add(Ui.Row(DateStep("من", this.rangeFrom, value => this.rangeFrom = value), DateStep("إلى", this.rangeTo, value => this.rangeTo = value)));
@@ -205,7 +205,7 @@ internal sealed partial class MainWindow : Window
       this.Heading(
         "ملخص " + Attendance.Months[first.Month - 1] + " " + first.Year,
         Ui.Chip("الشهر السابق", false, () => { this.monthShown = first.AddMonths(-1); this.Render(); }),
-        Ui.Chip("هذا الشهر", first.Year == this.Today.Year && first.Month == this.Today.Month, () => { this.monthShown = this.Today; this.Render(); }),
+        Ui.Chip("هذا الشهر", first.Year == this.Today.Year && first.Month == this.Today.Month, () => { this.monthShown = new DateTime(this.Today.Year, this.Today.Month, 1); this.Render(); }),
         first.AddMonths(1) <= this.Today
           ? Ui.Chip("الشهر التالي", false, () => { this.monthShown = first.AddMonths(1); this.Render(); })
           : null,

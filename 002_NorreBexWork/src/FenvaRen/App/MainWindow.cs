@@ -340,7 +340,7 @@ namespace FenvaRen.App
 
         // Login
 
-        private readonly TextBox user = new TextBox { Text = "Nadim" };
+        private readonly TextBox user = new TextBox { Text = SystemLogin.Name };
         private readonly PasswordBox password = new PasswordBox();
         private readonly TextBlock loginNote = Ui.Text("", 15, "#F2BCC2", false);
 
