@@ -101,7 +101,7 @@ namespace FenvaRen.App
         }
 
         // Rules are saved the way the staff tab saves people: the setup is changed, then saved.
-        private void ChangeRules(Action<List<Rule>> work, string done)
+        private void ChangeRules(Action<List<Rule>> work, string? done)
         {
             Act(delegate { Setup setup = desk.Setup; work(setup.Rules); desk.Save(setup); }, done, false);
         }
