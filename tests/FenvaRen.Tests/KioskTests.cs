@@ -79,19 +79,11 @@ public class KioskTests
         Assert.Empty(Kinds(station));
 
         station.Swipe(At(Monday, "12:01"), "10001");
+        station.Time = station.Time.AddSeconds(11);
+        Assert.Equal("تعذر التحقق من الرمز", station.Scanner.Pin("4321").Title);   // answered too late
+        station.Swipe(At(Monday, "12:02"), "10001");
         Assert.Equal("أهلًا، Hala", station.Scanner.Pin("٤٣٢١").Title);
         Assert.Equal(new[] { ScanKind.Arrival }, Kinds(station));
-    }
-
-    [Fact]
-    public void PinAnsweredAfterTenSecondsIsRefused()
-    {
-        var station = new Station();
-        station.Hire("Hala", "10001", p => p.Pin = Security.Password("4321"));
-        station.Set(s => s.Limits.RequirePin = true);
-        station.Swipe(At(Monday, "12:00"), "10001");
-        station.Time = station.Time.AddSeconds(11);
-        Assert.Equal("تعذر التحقق من الرمز", station.Scanner.Pin("4321").Title);
     }
 
     [Fact]
