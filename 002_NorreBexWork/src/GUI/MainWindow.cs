@@ -190,7 +190,7 @@ sealed partial class MainWindow : Window
         cell.GotKeyboardFocus += (_, __) => { done = false; cell.SelectAll(); };
         cell.PreviewMouseLeftButtonDown += (_, e) =>
         { if (cell.IsFocused) return; e.Handled = true; cell.Focus(); done = false; };
-        cell.LostKeyboardFocus += (_, __) => { if (!done) { done = true; SaveTime(row, arrival, cell.Text); } };
+        cell.LostKeyboardFocus += (_, __) => { if (!done && cell.Text != shown) { done = true; SaveTime(row, arrival, cell.Text); } };
         cell.KeyDown += (_, e) =>
         {
             if (e.Key == Key.Escape) { done = true; cell.Text = shown; e.Handled = true; return; }
@@ -252,7 +252,7 @@ sealed partial class MainWindow : Window
     List<Border> Pills(DayRow row)
     {
         var limits = desk.Setup.Limits;
-        var late = row.Arrival is { } _ && row.Departure is { } gone ? (int)(gone - row.End!.Value).TotalMinutes : 0;
+        var late = row.Arrival is { } _ && row.Departure is { } gone && row.End is { } end ? (int)(gone - end).TotalMinutes : 0;
         var fact = row.Status == "متأخر" ? "متأخر " + Ui.Spell(row.Lateness)
                  : row.Status == "خروج متأخر" ? "خروج متأخر " + Ui.Spell(late)
                  : row.Status == "غادر مبكرًا" ? "غادر مبكرًا " + Ui.Spell(late)

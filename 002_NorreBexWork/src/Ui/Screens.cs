@@ -98,8 +98,8 @@ internal sealed partial class MainWindow : W
             var add = Ui.Row(
                 Ui.At(Ui.Text("تبدأ", 15, "#93A1A4", false), 0, 0, 10, 8),
                 Ui.Stepper(Ui.Clock(plan.Start),
-                    () => { plans[index].Start = (plans[index].Start + 719) % 1440; Persist(planDay, plans); },
-                    () => { plans[index].Start = (plans[index].Start + 721) % 1440; Persist(planDay, plans); }, 90),
+                    () => { plans[index].Start = (plans[index].Start + 1410) % 1440; Persist(planDay, plans); },
+                    () => { plans[index].Start = (plans[index].Start + 30) % 1440; Persist(planDay, plans); }, 90),
                 Ui.Chip(plan.FixedMinutes is int f ? "الكل " + Ui.Hours(f) : "ساعات كل موظف",
                     plan.FixedMinutes is not null,
                     () => { plans[index].FixedMinutes = plan.FixedMinutes is null ? 210 : null; Persist(planDay, plans); }));

@@ -486,7 +486,7 @@ namespace FenvaRen.App
                     VerticalAlignment = System.Windows.VerticalAlignment.Center,
                     TextTrimming = TextTrimming.CharacterEllipsis } };
                 Grid.SetRow(b, day); Grid.SetColumn(b, column); Grid.SetColumnSpan(b, span);
-                if (day > 1) Grid.SetRowSpan(b, 2);
+                if (day > 1) Grid.SetRowSpan(b, 1);
                 grid.Children.Add(b);
             }
             Cell("اليوم", 0, 0, 1, true); Cell("", 1, 0, 1, false);

@@ -56,9 +56,9 @@ internal sealed partial class MainWindow : Window
     {
         page = id;
         confirm = null;
+        Render();
         // A new page starts at its top, not wherever the last one was scrolled.
         pageScroll.ScrollToTop();
-        Render();
     }
 
     void Refresh()
