@@ -8,15 +8,11 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Shapes;
-using System.Windows.Threading;
-using Microsoft.Win32;
-
-using W = System.Windows.Window;
 
 namespace FenvaRen.App;
 
 // The planning board and the settings screens.
-internal sealed partial class MainWindow : W
+internal sealed partial class MainWindow : Window
 {
     private UIElement PlanPage()
     {

@@ -8,10 +8,6 @@ using System.Windows.Automation;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
-using ClosedXML.Excel;
-using Microsoft.Win32;
-using Velopack;
-using Velopack.Sources;
 
 sealed partial class MainWindow : Window
 {

@@ -1,9 +1,7 @@
 using System;
-using System.Net.Http;
 using System.Runtime.InteropServices;
 using System.Threading;
 using System.Windows;
-using System.Windows.Interop;
 using Velopack;
 using Application = System.Windows.Application;
 

@@ -1,29 +1,5 @@
 using System.Windows;
-using System.Windows.Automation;
-using System.Windows.Automation.Peers;
-using System.Windows.Controls;
-using System.Windows.Interop;
 using System.Windows.Media;
-using ClosedXML.Excel;
-using Velopack;
-using Button = System.Windows.Controls.Button;
-using Clipboard = System.Windows.Clipboard;
-using ComboBox = System.Windows.Controls.ComboBox;
-using Control = System.Windows.Controls.Control;
-using DataObject = System.Windows.DataObject;
-using Excel = ClosedXML.Excel.XLWorkbook;
-using Color = System.Windows.Media.Color;
-using Image = System.Windows.Controls.Image;
-using Label = System.Windows.Controls.Label;
-using Orientation = System.Windows.Controls.Orientation;
-using MessageBox = System.Windows.MessageBox;
-using Panel = System.Windows.Controls.Panel;
-using Padding = System.Windows.Thickness;
-using Point = System.Windows.Point;
-using TextBox = System.Windows.Controls.TextBox;
-using UserControl = System.Windows.Controls.UserControl;
-using BorderThickness = System.Windows.Thickness;
-using FontStyle = System.Windows.FontStyle;
 
 namespace FenvaRen.App;
 

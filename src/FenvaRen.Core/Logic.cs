@@ -4,7 +4,6 @@ using System.Globalization;
 using System.Linq;
 using System.Runtime.InteropServices;
 using System.Text.Json;
-using System.Text.RegularExpressions;
 
 namespace FenvaRen;
 
@@ -87,7 +86,7 @@ public sealed class Scanner
         if (!setup.Limits.PresenceCheck || presentCheck is not null && clock.Now < presenceUntil) return null;
         if (presentCheck is not null) store.Append("event", new Signal { At = clock.Now, Code = "presence", Details = "لم يُجب الموظف عن فحص الوجود." });
         var inside = store.VerifiedEntries().Where(e => e.Kind == "scan")
-            .Select(e => System.Text.Json.JsonSerializer.Deserialize<Scan>(e.Payload)!)
+            .Select(e => JsonSerializer.Deserialize<Scan>(e.Payload)!)
             .Where(s => clock.Now - s.Time < TimeSpan.FromHours(10) && (s.Kind is ScanKind.Arrival or ScanKind.Return or ScanKind.Departure))
             .GroupBy(s => s.StaffId!).Select(g => g.OrderBy(x => x.Time).Last()).Where(x => x.Kind != ScanKind.Departure)
             .OrderBy(_ => Guid.NewGuid()).FirstOrDefault();
@@ -106,7 +105,7 @@ public sealed class Scanner
         if (setup.Limits.RequirePin && !pinConfirmed)
         { pendingPin = digest; pinAsked = when; return new() { Title = "أدخل رمزك الشخصي", Tone = "pin", Seconds = 10 }; }
         if (presentCheck == person.Id && when <= presenceUntil) { presentCheck = null; Save(digest, person.Id, ScanKind.Presence); return Say("تم تأكيد الوجود", person.Name, "accepted"); }
-        var entries = store.VerifiedEntries().Where(e => e.Kind == "scan").Select(e => System.Text.Json.JsonSerializer.Deserialize<Scan>(e.Payload)!);
+        var entries = store.VerifiedEntries().Where(e => e.Kind == "scan").Select(e => JsonSerializer.Deserialize<Scan>(e.Payload)!);
         var groups = Attendance.Group(setup, person, entries);
         var day = Attendance.ScanDay(when);
         List<Scan>? scans = null;

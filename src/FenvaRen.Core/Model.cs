@@ -1,4 +1,10 @@
-using System; using System.IO; using System.Collections.Generic; using System.Linq; using System.Text.Json; using System.Security.Cryptography; using System.Text;
+using System;
+using System.IO;
+using System.Collections.Generic;
+using System.Linq;
+using System.Text.Json;
+using System.Security.Cryptography;
+using System.Text;
 
 namespace FenvaRen {
 // Reads staff cards from any keyboard wedge reader.  Card drivers type
@@ -355,15 +361,15 @@ public static class Security
         using (var cipher = aes.CreateEncryptor(keys.Take(32).ToArray(), file.IV)) file.Data = cipher.TransformFinalBlock(body, 0, body.Length);
         file.Tag = Tag(keys, file);
         var next = path + ".tmp";
-        File.WriteAllText(next, System.Text.Json.JsonSerializer.Serialize(file), Encoding.UTF8);
+        File.WriteAllText(next, JsonSerializer.Serialize(file), Encoding.UTF8);
         if (File.Exists(path)) File.Replace(next, path, null); else File.Move(next, path);
     }
 
     public static string Unlock(string path, string password)
     {
         LockedFile file;
-        try { file = System.Text.Json.JsonSerializer.Deserialize<LockedFile>(File.ReadAllText(path)); }
-        catch (System.Text.Json.JsonException) { throw new InvalidDataException("هذا ليس ملف نسخة احتياطية."); }
+        try { file = JsonSerializer.Deserialize<LockedFile>(File.ReadAllText(path)); }
+        catch (JsonException) { throw new InvalidDataException("هذا ليس ملف نسخة احتياطية."); }
         if (file == null || file.Salt == null || file.IV == null || file.Data == null || file.Tag == null) throw new InvalidDataException("هذا ليس ملف نسخة احتياطية.");
         byte[] keys = Keys(password, file.Salt);
         if (!Equal(Tag(keys, file), file.Tag)) throw new CryptographicException("كلمة المرور غير صحيحة، أو الملف تالف.");
