@@ -7,7 +7,7 @@ namespace FenvaRen.App
     /// <summary>Main Attendance window.</summary>
     internal sealed partial class MainWindow : Window
     {
-        private static readonly (string s, string e)[] Pages =
+        private static readonly (string Id, string Label)[] Pages =
         {
             ("week", "جدول الأسبوع"), ("plan", "الورديات"), ("review", "تحتاج مراجعة"),
             ("month", "ملخص الشهر"), ("settings", "الإعدادات"),
@@ -18,7 +18,7 @@ namespace FenvaRen.App
             ("صباحي", 720), ("مسائي", 840), ("عصري", 900), ("ليلي", 1080),
         };
 
-        private static readonly (string s, string e)[] Tabs =
+        private static readonly (string Id, string Label)[] Tabs =
         {
             ("staff", "الموظفون"), ("hours", "ساعات العمل"),
             ("guard", "الحماية من التلاعب"), ("device", "الجهاز والنسخ"),

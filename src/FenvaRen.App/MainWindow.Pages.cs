@@ -103,7 +103,7 @@ internal sealed partial class MainWindow : Window
                 : page == "review" ? ReviewPage() : page == "month" ? MonthPage()
                 : page == "settings" ? SettingsPage() : WeekPage();
             pageScroll.UpdateLayout();
-            // Re-rendering does not move a page the reader has opened (bug 16).
+            // Re-rendering does not move a page the reader has opened.
             pageScroll.ScrollToVerticalOffset(scroll);
             if (editing is not null)
                 Find(pageScroll, editing)?.Focus();
@@ -149,7 +149,7 @@ internal sealed partial class MainWindow : Window
                 item.Kind = "تعديل بلا سبب";
                 item.Text = "عُدّل هذا اليوم دون سبب. اختر السبب.";
             }
-            else if (row.PendingExtra) // bugs 32 and 36: three kinds, not one
+            else if (row.PendingExtra) // three kinds, not one
             {
                 var off = row.Status == "حضر دون وردية";
                 var lateCheck = late > limits.LateCheckoutMinutes;
@@ -243,7 +243,7 @@ internal sealed partial class MainWindow : Window
             var text = Ui.Stack(Ui.Below(meta, 4), Ui.Text(item.Text, 15, "#ECF2F3", false),
                 item.Again is null ? null! : Ui.Text(item.Again, 14, "#F2BCC2", false));
             text.VerticalAlignment = VerticalAlignment.Center;
-            // Wraps instead of growing past the screen (bug 35), so the text keeps its
+            // Wraps instead of growing past the screen, so the text keeps its
             // width when a card carries several buttons.
             var buttons = new WrapPanel { MaxWidth = 560, VerticalAlignment = VerticalAlignment.Center };
             void Decide(string label, Action action, string style = "Btn") => buttons.Children.Add(Ui.Button(label, () => Act(action), style));

@@ -30,7 +30,7 @@ internal sealed partial class MainWindow : Window
             Ui.Chip("الأسبوع القادم", shown == thisWeek.AddDays(7), () => Jump(thisWeek.AddDays(7))),
             shown >= thisWeek.AddDays(7) ? Ui.Chip("التالي", false, () => Move(7)) : null));
 
-        var week = new UniformGrid { Columns = 7, Margin = new(0, 0, 0, 4) };
+        var days = new UniformGrid { Columns = 7, Margin = new(0, 0, 0, 4) };
         for (var i = 0; i < 7; i++)
         {
             var day = shown.AddDays(i);
@@ -48,9 +48,9 @@ internal sealed partial class MainWindow : Window
                 day == planDay, () => Pick(day));
             chip.MinHeight = 60;
             chip.Margin = new(i == 0 ? 0 : 4, 0, i == 6 ? 0 : 4, 8);
-            week.Children.Add(chip);
+            days.Children.Add(chip);
         }
-        page.Children.Add(week);
+        page.Children.Add(days);
 
         // The day budget: how many places the day asks for against what is really filled.
         var asked = plans.Sum(p => Math.Max(p.Places, p.People.Count));
@@ -91,7 +91,7 @@ internal sealed partial class MainWindow : Window
                 on ? "Primary" : "Btn");
             pick.Margin = new(0);
 
-            var add = Ui.Row(
+            var starts = Ui.Row(
                 Ui.At(Ui.Text("تبدأ", 15, "#93A1A4", false), 0, 0, 10, 8),
                 Ui.Stepper(Ui.Clock(plan.Start),
                     () => { plans[index].Start = (plans[index].Start + 1410) % 1440; Persist(planDay, plans); },
@@ -100,7 +100,7 @@ internal sealed partial class MainWindow : Window
                     plan.FixedMinutes is not null,
                     () => { plans[index].FixedMinutes = plan.FixedMinutes is null ? 210 : null; Persist(planDay, plans); }));
 
-            var staff = Ui.Row(
+            var places = Ui.Row(
                 Ui.At(Ui.Text("العدد المطلوب", 15, "#93A1A4", false), 0, 0, 10, 8),
                 Ui.Stepper($"{plan.Places}",
                     () => { plans[index].Places = Math.Max(0, plans[index].Places - 1); Persist(planDay, plans); },
@@ -112,8 +112,8 @@ internal sealed partial class MainWindow : Window
                 var whom = people.FirstOrDefault(p => p.Id == id)
                         ?? setup.Staff.LastOrDefault(p => p.Id == id);
                 if (whom is null) continue;
-                var tab = plan.FixedMinutes ?? Hours(setup, whom, plan);
-                seats.Children.Add(Token(whom, whom.Name + " حتى " + Ui.Clock(plan.Start + tab),
+                var minutes = plan.FixedMinutes ?? Hours(setup, whom, plan);
+                seats.Children.Add(Token(whom, whom.Name + " حتى " + Ui.Clock(plan.Start + minutes),
                     () => TakeBack(id, planDay, plans)));
             }
             for (var i = plan.People.Count; i < plan.Places; i++) seats.Children.Add(EmptyPlace());
@@ -130,7 +130,7 @@ internal sealed partial class MainWindow : Window
                 Padding = new(16, 14, 16, 14), Margin = new(0, 0, 12, 12),
                 AllowDrop = true,
                 Child = Ui.Stack(
-                    Ui.Below(Ui.Ends(name, pick), 10), add, staff, seats, trash),
+                    Ui.Below(Ui.Ends(name, pick), 10), starts, places, seats, trash),
             };
             card.Drop += (_, _) => Move(index, planDay, plans);
             board.Children.Add(card);
@@ -340,7 +340,7 @@ internal sealed partial class MainWindow : Window
     private Button Token(Staff person, string caption, Action press)
     {
         var token = Ui.Button(caption, press, "Token");
-        token.Background = Ui.Brush(Ui.Hue(person.Color).Item2);
+        token.Background = Ui.Brush(Ui.Hue(person.Color).Hex);
         Point? down = null;
         token.PreviewMouseLeftButtonDown += (_, e) => down = e.GetPosition(this);
         token.PreviewMouseMove += (_, e) =>
@@ -391,8 +391,8 @@ internal sealed partial class MainWindow : Window
         var person = new Staff
         {
             Name = "موظف جديد", Effective = Today,
-            Color = Ui.Hues.Select(h => h.Item2).FirstOrDefault(c => !used.Contains(c))
-                    ?? Ui.Hues[used.Count % Ui.Hues.Length].Item2,
+            Color = Ui.Hues.Select(h => h.Hex).FirstOrDefault(c => !used.Contains(c))
+                    ?? Ui.Hues[used.Count % Ui.Hues.Length].Hex,
         };
         setup.Staff.Add(person);
         desk.Save(setup);

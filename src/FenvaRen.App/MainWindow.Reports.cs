@@ -50,7 +50,7 @@ internal sealed partial class MainWindow : Window
   private int ruleDays;
   private DateTime exceptionFrom, exceptionTo;
   private DateTime lastWeekSeen;
-  private (string, DateTime)? picked;
+  private (string StaffId, DateTime Day)? picked;
 
   private const string RunKey = @"Software\Microsoft\Windows\CurrentVersion\Run";
 

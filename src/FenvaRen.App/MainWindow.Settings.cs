@@ -17,7 +17,7 @@ namespace FenvaRen.App
         // HOURS: how someone's working hours are set, and in which order they win.
         // 1. a plain day rule, for one person, one group or everyone.
         // 2. an exception on a date: leave, a rest day, or a one-off with different hours.
-        private System.Windows.UIElement HoursTab()
+        private UIElement HoursTab()
         {
             Setup setup = desk.Setup;
             StackPanel panel = Ui.Stack(Ui.Below(Ui.Text("قواعد الساعات", 18, "#ECF2F3", true), 8));
@@ -102,12 +102,12 @@ namespace FenvaRen.App
             Act(delegate { Setup setup = desk.Setup; work(setup.Rules); desk.Save(setup); }, done, false);
         }
 
-        // CIRCUMSTANCES: how strictly the station watches, and when it should ask a question instead of guessing.
-        private System.Windows.UIElement GuardTab()
+        // GUARD: how strictly the station watches, and when it should ask a question instead of guessing.
+        private UIElement GuardTab()
         {
             Limits limits = desk.Setup.Limits;
             StackPanel panel = Ui.Stack();
-            Action<string, string, System.Windows.UIElement> line = delegate(string label, string help, System.Windows.UIElement right)
+            Action<string, string, UIElement> line = delegate(string label, string help, UIElement right)
             {
                 panel.Children.Add(Ui.Card(Ui.Ends(Ui.Stack(Ui.Text(label, 15, "#ECF2F3", true), Ui.Text(help, 14, "#93A1A4")), right), 16, "#11171A", "#2C393B"));
             };
@@ -138,7 +138,7 @@ namespace FenvaRen.App
         }
 
         // A limits line like `line` above, with a stepper at its end.
-        private static System.Windows.UIElement Stepping(string label, string help, string value, string note, Action less, Action more, double width)
+        private static UIElement Stepping(string label, string help, string value, string note, Action less, Action more, double width)
         {
             return Ui.Card(Ui.Ends(Ui.Stack(Ui.Text(label, 15, "#ECF2F3", true), Ui.Text(help, 14, "#93A1A4"), note.Length == 0 ? null : Ui.Text(note, 14, "#EDD58F")), Ui.Stepper(value, less, more, width)), 16, "#11171A", "#2C393B");
         }
@@ -155,7 +155,7 @@ namespace FenvaRen.App
         }
 
         // DEVICE: the things this computer has that the books cannot do without.
-        private System.Windows.UIElement DeviceTab()
+        private UIElement DeviceTab()
         {
             StackPanel panel = Ui.Stack();
             bool connected = reader != null && reader.Present;
@@ -235,7 +235,7 @@ namespace FenvaRen.App
                 return Ui.Card(panel, 16, "#11171A", "#1AA697");
             }
             PasswordBox now = new PasswordBox(), next = new PasswordBox(), again = new PasswordBox();
-            StackPanel panel2 = Ui.Stack(Ui.Below(Ui.Text("كلمة مرور المدير", 18, "#ECF2F3", true), 10),
+            StackPanel passwordPanel = Ui.Stack(Ui.Below(Ui.Text("كلمة مرور المدير", 18, "#ECF2F3", true), 10),
                 Ui.Row(Ui.At(Field("الحالية", now), 0, 0, 16, 10), Ui.At(Field("الجديدة", next), 0, 0, 16, 10), Field("الجديدة مرة أخرى", again)),
                 Ui.Row(Ui.Button("تغيير كلمة المرور", delegate
                 {
@@ -248,7 +248,7 @@ namespace FenvaRen.App
                         store.Append("login", new Saved<Login> { At = DateTimeOffset.UtcNow, Value = new Login { Name = login.Name, Hash = Security.Password(next.Password) } });
                     }, "تغيرت كلمة المرور.", false);
                 }, "Btn")));
-            return Ui.Card(panel2, 16, "#11171A", "#2C393B");
+            return Ui.Card(passwordPanel, 16, "#11171A", "#2C393B");
         }
 
         private static int Total(IEnumerable<DayRow> rows) { return rows.Where(x => x.Included).Sum(x => x.Total); }

@@ -25,13 +25,13 @@ sealed partial class MainWindow
         var list = Ui.Stack(add);
         foreach (var person in shown)
         {
-            var time = Ui.Stack(
+            var label = Ui.Stack(
                 Ui.Text(person.Name, 16, person.Id == staffPicked ? "#A5E9E1" : "#ECF2F3", true),
                 Ui.Text(Ui.Hours(person.Minutes) + " · " + StartName(person.StartsAt), 14, "#93A1A4"));
             var scanned = setup.Cards.Any(c => c.StaffId == person.Id && c.Active);
             var mark = !person.Active ? Ui.Pill("مُزال", "off")
                 : scanned ? Ui.Pill("فعّال", "ok") : Ui.Pill("بلا بطاقة", "warn");
-            var chip = Ui.Chip(Ui.Ends(time, Ui.At(mark, left: 8)), person.Id == staffPicked, () =>
+            var chip = Ui.Chip(Ui.Ends(label, Ui.At(mark, left: 8)), person.Id == staffPicked, () =>
             {
                 staffPicked = person.Id; confirm = null; codeOpen = false; linking = null; Render();
             });
@@ -82,8 +82,7 @@ sealed partial class MainWindow
 
         var usual = Ui.Row(
             Ui.Chip("مرنة", person.StartsAt is null, () => ChangeStaff(id, s => s.StartsAt = null, "حُفظ.")));
-        var presets = Presets;
-        foreach (var (label, start) in presets)
+        foreach (var (label, start) in Presets)
             usual.Children.Add(Ui.Chip(label + " " + Ui.Clock(start), person.StartsAt == start,
                 () => ChangeStaff(id, s => s.StartsAt = start, "حُفظ.")));
         if (person.StartsAt is { } set)
@@ -134,11 +133,11 @@ sealed partial class MainWindow
             var date = start.AddDays(i);
             var work = Attendance.Resolve(new Setup { Rules = setup.Rules, Limits = setup.Limits }, person,
                 date, null);
-            var tit = Attendance.Days[i] + " " + (work.Off
+            var title = Attendance.Days[i] + " " + (work.Off
                 ? (work.Leave ? "إجازة" : "راحة")
                 : Ui.Spell(work.Required));
             var tone = work.Off ? "off" : work.Required != person.Minutes ? "warn" : "now";
-            days.Children.Add(Ui.At(Ui.Pill(tit, tone), right: 8, bottom: 8));
+            days.Children.Add(Ui.At(Ui.Pill(title, tone), right: 8, bottom: 8));
         }
         editor.Children.Add(new Border
         {

@@ -36,9 +36,9 @@ sealed partial class MainWindow : Window
         }
         col.Children.Add(WeekGrid(rows, people));
         var pending = rows.Where(r => r.NeedsReason).OrderByDescending(r =>
-            picked is { } p && r.StaffId == p.Item1 && r.Day == p.Item2).FirstOrDefault();
+            picked is { } p && r.StaffId == p.StaffId && r.Day == p.Day).FirstOrDefault();
         if (pending != null) col.Children.Add(AskReason(pending));
-        var one = picked is { } k ? rows.FirstOrDefault(r => r.StaffId == k.Item1 && r.Day == k.Item2) : null;
+        var one = picked is { } k ? rows.FirstOrDefault(r => r.StaffId == k.StaffId && r.Day == k.Day) : null;
         if (one != null) col.Children.Add(Details(one));
         col.Children.Add(Ui.Text("«الفرق» هو الزيادة (+) أو النقص (−) عن المطلوب. الأصفر زيادة لم توافق عليها بعد. اكتب الوقت داخل الخانة ثم Enter، أو اضغط الفرق لرؤية التفاصيل.", 14, "#93A1A4"));
         return col;
@@ -95,7 +95,7 @@ sealed partial class MainWindow : Window
                 if (f.Text.Length > 0 && char.IsLetter(f.Text[0]))
                 { f.FlowDirection = FlowDirection.RightToLeft; f.FontSize = f.Text.Length > 8 ? 11.5 : 13; }
                 var b = Ui.Button(f, () => { picked = (row.StaffId, row.Day); Render(); }, "Bare");
-                if (picked?.Item1 == row.StaffId && picked?.Item2 == row.Day) b.Tag = "on";
+                if (picked?.StaffId == row.StaffId && picked?.Day == row.Day) b.Tag = "on";
                 AutomationProperties.SetName(b, $"{person.Name} {Ui.Day(row.Day)} {row.Status}");
                 Place(body, Box(b, under), d, c + 2, 1);
             }

@@ -195,8 +195,7 @@ namespace FenvaRen.App
             }
             if (demo) return;
             if (until != default(DateTimeOffset) && clock.Now > until) ShowIdle();
-            int count = ++beat;
-            if (count % 10 == 0)
+            if (++beat % 10 == 0)
             {
                 clock.Check();
                 States();
@@ -213,8 +212,8 @@ namespace FenvaRen.App
                 if (until == default(DateTimeOffset))
                 {
                     nextPresence = clock.Now.AddMinutes(30 + new Random().Next(40));
-                    Feedback heartbeat = scanner.Presence();
-                    if (heartbeat != null) Display(heartbeat);
+                    Feedback check = scanner.Presence();
+                    if (check != null) Display(check);
                 }
             }
             if (signedIn && DateTime.UtcNow - lastTouch > TimeSpan.FromMinutes(10)) SignOut();
@@ -344,8 +343,8 @@ namespace FenvaRen.App
         private void BuildLogin()
         {
             loginView = new Grid();
-            var pin = Ui.Button("دخول", TryLogin, "Primary");
-            pin.Margin = new Thickness(0, 6, 0, 8);
+            var enter = Ui.Button("دخول", TryLogin, "Primary");
+            enter.Margin = new Thickness(0, 6, 0, 8);
             var back = Ui.Button("رجوع إلى شاشة المسح", () => Go(scanView), "Chip");
             back.Margin = new Thickness(0);
             password.KeyDown += delegate (object _, KeyEventArgs e) { if (e.Key == Key.Return) TryLogin(); };
@@ -355,7 +354,7 @@ namespace FenvaRen.App
                 Ui.Below(Ui.Text("دخول مدير النظام", 24, "#ECF2F3", true), 18),
                 Ui.Below(Ui.Text("اسم المستخدم", 15, "#93A1A4"), 6), Ui.Below(user, 14),
                 Ui.Below(Ui.Text("كلمة المرور", 15, "#93A1A4"), 6), Ui.Below(password, 14),
-                Ui.Below(loginNote, 8), pin, back), 28, "#11171A", "#2C393B");
+                Ui.Below(loginNote, 8), enter, back), 28, "#11171A", "#2C393B");
             card.Width = 420;
             card.VerticalAlignment = System.Windows.VerticalAlignment.Center;
             card.HorizontalAlignment = System.Windows.HorizontalAlignment.Center;
@@ -379,10 +378,10 @@ namespace FenvaRen.App
                     Math.Ceiling((lockedUntil - DateTime.UtcNow).TotalSeconds) + " ثانية.";
                 return;
             }
-            Login on = SystemLogin.Current(store);
+            Login login = SystemLogin.Current(store);
             string typed = password.Password;
-            bool right = Security.Matches(typed, on.Hash) &&
-                         string.Equals(user.Text.Trim(), on.Name, StringComparison.OrdinalIgnoreCase);
+            bool right = Security.Matches(typed, login.Hash) &&
+                         string.Equals(user.Text.Trim(), login.Name, StringComparison.OrdinalIgnoreCase);
             password.Clear();
             if (!right)
             {
@@ -473,17 +472,16 @@ namespace FenvaRen.App
             for (int r = 0; r < 14; r++) grid.RowDefinitions.Add(new RowDefinition
             { Height = new GridLength(1, GridUnitType.Star), MaxHeight = 44 });
 
-            void Cell(string text, int day, int column, int span, bool head)
+            void Cell(string text, int line, int column, int span, bool head)
             {
                 Border b = new Border { BorderBrush = Brushes.Black, BorderThickness = new Thickness(.8),
                     Background = head ? Ui.Brush("#9CCDC5") : Brushes.White,
-                    MinHeight = day == 0 ? 28 : 22, Child = new TextBlock { Text = text, FontSize = 13,
+                    MinHeight = line == 0 ? 28 : 22, Child = new TextBlock { Text = text, FontSize = 13,
                     FontWeight = head ? FontWeights.Bold : FontWeights.Normal, Foreground = Brushes.Black,
                     HorizontalAlignment = System.Windows.HorizontalAlignment.Center,
                     VerticalAlignment = System.Windows.VerticalAlignment.Center,
                     TextTrimming = TextTrimming.CharacterEllipsis } };
-                Grid.SetRow(b, day); Grid.SetColumn(b, column); Grid.SetColumnSpan(b, span);
-                if (day > 1) Grid.SetRowSpan(b, 1);
+                Grid.SetRow(b, line); Grid.SetColumn(b, column); Grid.SetColumnSpan(b, span);
                 grid.Children.Add(b);
             }
             Cell("اليوم", 0, 0, 1, true); Cell("", 1, 0, 1, false);
@@ -497,12 +495,12 @@ namespace FenvaRen.App
                 for (int d = 0; d < 7; d++)
                 {
                     DayRow row = rows.FirstOrDefault(x => x.StaffId == people[p].Id && Attendance.Date(x.Day) == Attendance.Date(week.AddDays(d)));
-                    Cell(ShortTime(row == null ? (DateTimeOffset?)null : row.Arrival), 2 + d, column, 1, false);
-                    Cell(ShortTime(row == null ? (DateTimeOffset?)null : row.Departure), 2 + d, column + 1, 1, false);
+                    Cell(ShortTime(row?.Arrival), 2 + d, column, 1, false);
+                    Cell(ShortTime(row?.Departure), 2 + d, column + 1, 1, false);
                     Cell(row == null ? "" : Short(row) + (row.PendingExtra ? " *" : ""), 2 + d, column + 2, 1, true);
                 }
                 string[] totals = Summary(rows.Where(x => x.StaffId == people[p].Id).ToList());
-                for (int t = 0; t < 5; t++) Cell(totals[t], 9 + t, column, 3, true);
+                for (int t = 0; t < totals.Length; t++) Cell(totals[t], 9 + t, column, 3, true);
             }
             var title = new TextBlock { Text = "الحضور والانصراف · " + Attendance.Date(week) + " إلى " + Attendance.Date(week.AddDays(6)) + " " + week.Year,
                 FontSize = 16, FontWeight = FontWeights.Bold, Foreground = Brushes.Black, Margin = new Thickness(0, 0, 0, 8) };

@@ -102,7 +102,7 @@ namespace FenvaRen
                     if(!names.ContainsKey(ids[0])||!names.ContainsKey(ids[1]))continue;
                     var day=Attendance.ScanDay(b.Time);pairs.Add((string.Format("{0:yyyyMMdd}-{1}",Attendance.Week(day),string.Join("-",ids)),day,b.Time,names[ids[0]]+" · "+names[ids[1]]));
                 }
-                foreach(var pair in pairs.GroupBy(p=>p.Key).Where(g=>g.Select(p=>p.Item2).Distinct().Count()>setup.Limits.PairDays&&!seen.Contains(g.Key)))
+                foreach(var pair in pairs.GroupBy(p=>p.Key).Where(g=>g.Select(p=>p.Day).Distinct().Count()>setup.Limits.PairDays&&!seen.Contains(g.Key)))
                     issues.Add(new Issue{Id=pair.Key,At=pair.Last().Time,Message="بطاقتان متتاليتان في عدة أيام · "+pair.First().Text});
             }
             return issues.Where(x=>(x.Day??Attendance.Local(x.At).Date)>=from.Date&&(x.Day??Attendance.Local(x.At).Date)<=to.Date).OrderByDescending(x=>x.At).ToList();
